@@ -8,7 +8,7 @@ namespace plugin_3dm_arcmap
     class MapObjects
     {
         // the CRS code that the viewer is using
-        internal static String CRS = orbitgt.mapping3d.sdk.viewer.Constants.CRS_WGS84;
+        internal static String CRS = renvalio.mapping3d.sdk.viewer.Constants.CRS_WGS84;
         internal static int VIEWER_CRS_CODE = 4326;
         /// <summary>
         /// Stays null until set elsewhere; geometry built from viewer coordinates carries this
@@ -41,7 +41,7 @@ namespace plugin_3dm_arcmap
         /// The point's dimension follows the coordinate's is3D flag and not a caller choice. A null
         /// coordinate gives null.
         /// </summary>
-        internal static ESRI.ArcGIS.Geometry.IPoint createPoint(orbitgt.mapping3d.sdk.viewer.Coordinate c, ESRI.ArcGIS.Geometry.ISpatialReference crs)
+        internal static ESRI.ArcGIS.Geometry.IPoint createPoint(renvalio.mapping3d.sdk.viewer.Coordinate c, ESRI.ArcGIS.Geometry.ISpatialReference crs)
         {
             if (c == null)
                 return null;
@@ -59,7 +59,7 @@ namespace plugin_3dm_arcmap
         /// The caller's hasZ decides the dimension. A 2D coordinate asked for as 3D gets z = 0, and
         /// a 3D coordinate asked for as 2D drops its z.
         /// </summary>
-        internal static ESRI.ArcGIS.Geometry.IPoint createPointZ(orbitgt.mapping3d.sdk.viewer.Coordinate c, bool hasZ, ESRI.ArcGIS.Geometry.ISpatialReference crs)
+        internal static ESRI.ArcGIS.Geometry.IPoint createPointZ(renvalio.mapping3d.sdk.viewer.Coordinate c, bool hasZ, ESRI.ArcGIS.Geometry.ISpatialReference crs)
         {
             if (c == null)
                 return null;
@@ -77,11 +77,11 @@ namespace plugin_3dm_arcmap
         /// <summary>
         /// Returns null when the object has no point, so callers must handle a null geometry.
         /// </summary>
-        internal static ESRI.ArcGIS.Geometry.IGeometry getPointGeometry(orbitgt.mapping3d.sdk.viewer.MapObject mapObject, bool hasZ)
+        internal static ESRI.ArcGIS.Geometry.IGeometry getPointGeometry(renvalio.mapping3d.sdk.viewer.MapObject mapObject, bool hasZ)
         {
             if (mapObject.spatialPoint == null)
                 return null;
-            orbitgt.mapping3d.sdk.viewer.Coordinate spatialPoint = mapObject.spatialPoint;
+            renvalio.mapping3d.sdk.viewer.Coordinate spatialPoint = mapObject.spatialPoint;
             ESRI.ArcGIS.Geometry.IPoint geometry = createPointZ(spatialPoint, hasZ, VIEWER_CRS);
             return geometry;
         }
@@ -90,7 +90,7 @@ namespace plugin_3dm_arcmap
         /// Each coordinate part becomes one path of a polyline in VIEWER_CRS. With close set, every
         /// part is closed by repeating its first point.
         /// </summary>
-        internal static ESRI.ArcGIS.Geometry.IGeometry getLineGeometry(orbitgt.mapping3d.sdk.viewer.MapObject mapObject, bool hasZ, bool close)
+        internal static ESRI.ArcGIS.Geometry.IGeometry getLineGeometry(renvalio.mapping3d.sdk.viewer.MapObject mapObject, bool hasZ, bool close)
         {
             if (mapObject.spatialLine == null)
                 return null;
@@ -99,7 +99,7 @@ namespace plugin_3dm_arcmap
             (geometryCollection as ESRI.ArcGIS.Geometry.IZAware).ZAware = hasZ;
             for (int n = 0; n < mapObject.spatialLine.parts.size(); n++)
             {
-                orbitgt.mapping3d.sdk.viewer.CoordinatePart part = mapObject.spatialLine.parts.get(n);
+                renvalio.mapping3d.sdk.viewer.CoordinatePart part = mapObject.spatialLine.parts.get(n);
                 ESRI.ArcGIS.Geometry.IPointCollection path = new ESRI.ArcGIS.Geometry.PathClass();
                 (path as ESRI.ArcGIS.Geometry.IGeometry).SpatialReference = VIEWER_CRS;
                 (path as ESRI.ArcGIS.Geometry.IZAware).ZAware = hasZ;
@@ -112,8 +112,8 @@ namespace plugin_3dm_arcmap
                 if (close)
                 {
                     // if not already closed, add the final point
-                    orbitgt.mapping3d.sdk.viewer.Coordinate p0 = part.points.get(0);
-                    orbitgt.mapping3d.sdk.viewer.Coordinate p1 = part.points.get(part.points.size() - 1);
+                    renvalio.mapping3d.sdk.viewer.Coordinate p0 = part.points.get(0);
+                    renvalio.mapping3d.sdk.viewer.Coordinate p1 = part.points.get(part.points.size() - 1);
                     // Only x and y are compared, so a part that differs only in z at its ends
                     // counts as already closed.
                     bool closed = (p0.x == p1.x && p0.y == p1.y);
@@ -131,7 +131,7 @@ namespace plugin_3dm_arcmap
         /// Each part becomes one ring. The points are added as given, and no closing point is
         /// appended here.
         /// </summary>
-        internal static ESRI.ArcGIS.Geometry.IGeometry getAreaGeometry(orbitgt.mapping3d.sdk.viewer.MapObject mapObject, bool hasZ)
+        internal static ESRI.ArcGIS.Geometry.IGeometry getAreaGeometry(renvalio.mapping3d.sdk.viewer.MapObject mapObject, bool hasZ)
         {
             if (mapObject.spatialArea == null)
                 return null;
@@ -140,7 +140,7 @@ namespace plugin_3dm_arcmap
             (geometryCollection as ESRI.ArcGIS.Geometry.IZAware).ZAware = hasZ;
             for (int n = 0; n < mapObject.spatialArea.parts.size(); n++)
             {
-                orbitgt.mapping3d.sdk.viewer.CoordinatePart part = mapObject.spatialArea.parts.get(n);
+                renvalio.mapping3d.sdk.viewer.CoordinatePart part = mapObject.spatialArea.parts.get(n);
                 ESRI.ArcGIS.Geometry.IPointCollection ring = new ESRI.ArcGIS.Geometry.RingClass();
                 (ring as ESRI.ArcGIS.Geometry.IGeometry).SpatialReference = VIEWER_CRS;
                 (ring as ESRI.ArcGIS.Geometry.IZAware).ZAware = hasZ;
@@ -158,13 +158,13 @@ namespace plugin_3dm_arcmap
         /// Plain average of all vertices, with no weighting by length or area. A repeated closing
         /// vertex is counted twice. An empty path gives null.
         /// </summary>
-        public static orbitgt.mapping3d.sdk.viewer.Coordinate GetPathCentroid(orbitgt.mapping3d.sdk.viewer.CoordinatePath path)
+        public static renvalio.mapping3d.sdk.viewer.Coordinate GetPathCentroid(renvalio.mapping3d.sdk.viewer.CoordinatePath path)
         {
             double cx = 0, cy = 0, cz = 0;
             int num = 0;
-            foreach (orbitgt.mapping3d.sdk.viewer.CoordinatePart part in path.parts.toArray())
+            foreach (renvalio.mapping3d.sdk.viewer.CoordinatePart part in path.parts.toArray())
             {
-                foreach (orbitgt.mapping3d.sdk.viewer.Coordinate p in part.points.toArray())
+                foreach (renvalio.mapping3d.sdk.viewer.Coordinate p in part.points.toArray())
                 {
                     cx += p.x;
                     cy += p.y;
@@ -178,10 +178,10 @@ namespace plugin_3dm_arcmap
                 return null;
             // The result is marked 3D only when the z sum is nonzero. For example, z values 5 and
             // -5 average to 0 and give a 2D coordinate.
-            return new orbitgt.mapping3d.sdk.viewer.Coordinate(path.crs, cx / num, cy / num, cz / num, (cz != 0));
+            return new renvalio.mapping3d.sdk.viewer.Coordinate(path.crs, cx / num, cy / num, cz / num, (cz != 0));
         }
 
-        public static orbitgt.mapping3d.sdk.viewer.Coordinate GetMapObjectCentroid(orbitgt.mapping3d.sdk.viewer.MapObject mapObject)
+        public static renvalio.mapping3d.sdk.viewer.Coordinate GetMapObjectCentroid(renvalio.mapping3d.sdk.viewer.MapObject mapObject)
         {
             if (mapObject.spatialPoint != null)
                 return mapObject.spatialPoint;
@@ -197,9 +197,9 @@ namespace plugin_3dm_arcmap
         /// centroid is projected into the display's reference so it can be turned into screen
         /// pixels.
         /// </summary>
-        public static ESRI.ArcGIS.Geometry.IPoint GetSymbolPathOrigin(orbitgt.mapping3d.sdk.viewer.MapObject mapObject, ESRI.ArcGIS.Display.IDisplay display)
+        public static ESRI.ArcGIS.Geometry.IPoint GetSymbolPathOrigin(renvalio.mapping3d.sdk.viewer.MapObject mapObject, ESRI.ArcGIS.Display.IDisplay display)
         {
-            orbitgt.mapping3d.sdk.viewer.Coordinate center = GetMapObjectCentroid(mapObject);
+            renvalio.mapping3d.sdk.viewer.Coordinate center = GetMapObjectCentroid(mapObject);
             ESRI.ArcGIS.Geometry.IPoint origin = new ESRI.ArcGIS.Geometry.PointClass();
             origin.SpatialReference = VIEWER_CRS;
             origin.X = center.x;
@@ -213,7 +213,7 @@ namespace plugin_3dm_arcmap
         /// is cast to int, which truncates toward zero, so 2.7 becomes 2. The result is rebuilt as
         /// map points, so the symbol keeps its screen size at any scale.
         /// </summary>
-        public static ESRI.ArcGIS.Geometry.IGeometry GetSymbolPathGeometry(orbitgt.mapping3d.sdk.viewer.MapObject mapObject, ESRI.ArcGIS.Display.IDisplay display)
+        public static ESRI.ArcGIS.Geometry.IGeometry GetSymbolPathGeometry(renvalio.mapping3d.sdk.viewer.MapObject mapObject, ESRI.ArcGIS.Display.IDisplay display)
         {
             int ox, oy;
             display.DisplayTransformation.FromMapPoint(GetSymbolPathOrigin(mapObject, display), out ox, out oy);
@@ -221,12 +221,12 @@ namespace plugin_3dm_arcmap
             (geometryCollection as ESRI.ArcGIS.Geometry.IGeometry).SpatialReference = display.DisplayTransformation.SpatialReference;
             for (int n = 0; n < mapObject.symbolPath.parts.size(); n++)
             {
-                orbitgt.mapping3d.sdk.viewer.CoordinatePart part = mapObject.symbolPath.parts.get(n);
+                renvalio.mapping3d.sdk.viewer.CoordinatePart part = mapObject.symbolPath.parts.get(n);
                 ESRI.ArcGIS.Geometry.IPointCollection ring = new ESRI.ArcGIS.Geometry.RingClass();
                 (ring as ESRI.ArcGIS.Geometry.IGeometry).SpatialReference = display.DisplayTransformation.SpatialReference;
                 for (int i = 0; i < part.points.size(); i++)
                 {
-                    orbitgt.mapping3d.sdk.viewer.Coordinate p = part.points.get(i);
+                    renvalio.mapping3d.sdk.viewer.Coordinate p = part.points.get(i);
                     ESRI.ArcGIS.Geometry.IPoint point = display.DisplayTransformation.ToMapPoint(ox + (int)p.x, oy + (int)p.y);
                     ring.AddPoint(point, System.Type.Missing, System.Type.Missing);
                 }
@@ -234,7 +234,7 @@ namespace plugin_3dm_arcmap
                 if (part.points.size() == 2)
                 {
                     // a ring of two points is not drawn, so add a third point next to the first
-                    orbitgt.mapping3d.sdk.viewer.Coordinate p = part.points.get(0);
+                    renvalio.mapping3d.sdk.viewer.Coordinate p = part.points.get(0);
                     ESRI.ArcGIS.Geometry.IPoint point = display.DisplayTransformation.ToMapPoint(ox + (int)p.x + 1, oy + (int)p.y);
                     ring.AddPoint(point, System.Type.Missing, System.Type.Missing);
                 }
@@ -247,7 +247,7 @@ namespace plugin_3dm_arcmap
         /// The checks run in order point, line, then area, so only the first geometry the object
         /// has is drawn. All results are 2D.
         /// </summary>
-        public static ESRI.ArcGIS.Geometry.IGeometry GetMapObjectGeometry(orbitgt.mapping3d.sdk.viewer.MapObject mapObject, ESRI.ArcGIS.Display.IDisplay display)
+        public static ESRI.ArcGIS.Geometry.IGeometry GetMapObjectGeometry(renvalio.mapping3d.sdk.viewer.MapObject mapObject, ESRI.ArcGIS.Display.IDisplay display)
         {
             if (mapObject.spatialPoint != null)
             {
@@ -273,7 +273,7 @@ namespace plugin_3dm_arcmap
         /// four corners are projected, because a bounding box in one reference is not a box in
         /// another. The min and max corners alone could miss the true range.
         /// </summary>
-        public static  orbitgt.mapping3d.sdk.viewer.Bounds transformExtent(ESRI.ArcGIS.Geometry.IEnvelope mapExtent, ESRI.ArcGIS.Geometry.ISpatialReference crs)
+        public static  renvalio.mapping3d.sdk.viewer.Bounds transformExtent(ESRI.ArcGIS.Geometry.IEnvelope mapExtent, ESRI.ArcGIS.Geometry.ISpatialReference crs)
         {
             ESRI.ArcGIS.Geometry.ISpatialReference mapCRS = mapExtent.SpatialReference;
             if (mapCRS == null) return null;
@@ -291,7 +291,7 @@ namespace plugin_3dm_arcmap
             if (p4.IsEmpty) return null;
             // The viewer CRS is given as the numeric factory code in text. A custom reference has
             // code 0 here.
-            orbitgt.mapping3d.sdk.viewer.Bounds extent = new orbitgt.mapping3d.sdk.viewer.Bounds(crs.FactoryCode + "");
+            renvalio.mapping3d.sdk.viewer.Bounds extent = new renvalio.mapping3d.sdk.viewer.Bounds(crs.FactoryCode + "");
             extent.addXY(p1.X, p1.Y);
             extent.addXY(p2.X, p2.Y);
             extent.addXY(p3.X, p3.Y);

@@ -5,25 +5,15 @@ using System.Threading;
 using RenvaLio.Mapping3D.SDK;
 
 using renvalio.mapping3d.sdk.viewer;
-using renvalio.mapping3d.sdk.core;
 
-using nordenia.plugin.server;
-using nordenia.tool;
-using com.nordenia.tool.stream;
 using com.nordenia.tool.message;
 
-using ESRI.ArcGIS.esriSystem;
 using ESRI.ArcGIS.Geometry;
 using ESRI.ArcGIS.Display;
 using ESRI.ArcGIS.ArcMapUI;
 using ESRI.ArcGIS.Carto;
-using ESRI.ArcGIS.EngineCore;
-using ESRI.ArcGIS.Editor;
-using ESRI.ArcGIS;
 using ESRI.ArcGIS.Desktop.AddIns;
 using ESRI.ArcGIS.Geodatabase;
-using ESRI.ArcGIS.ADF.BaseClasses;
-using ESRI.ArcGIS.ADF.CATIDs;
 using ESRI.ArcGIS.Framework;
 
 using Timer = System.Timers.Timer;
@@ -87,6 +77,34 @@ namespace plugin_3dm_arcmap
     /// </summary>
     private Bounds mapExtent;
     private double mapScale;
+
+    /// <summary>
+    /// Created by the add-in's extension when ArcMap starts it, on ArcMap's UI thread.
+    /// </summary>
+    internal PluginArcMap()
+    {
+      INSTANCE = this;
+      MapObjects.VIEWER_CRS = new SpatialReferenceEnvironmentClass().CreateSpatialReference(MapObjects.VIEWER_CRS_CODE);
+      uiThread = SynchronizationContext.Current;
+      map0 = ((IMxDocument)ArcMap.Application.Document).FocusMap;
+
+      footprintLayer = new MapObjectLayer();
+      fieldOfViewLayer = new MapObjectLayer();
+      measureLayer = new MapObjectLayer();
+      globalLayer = new MapObjectLayer();
+      footprintUpdater = new UpdateFootprint(footprintLayer, this);
+      fieldOfViewUpdater = new UpdateFieldOfView(fieldOfViewLayer, this);
+      measurementUpdater = new UpdateMeasurement(measureLayer, this);
+      globalUpdater = new UpdateGlobal(globalLayer, this);
+      ((IActiveViewEvents_Event)map0).AfterDraw += drawMapObjects;
+
+      viewerHost = new SDKViewerHost(this, readApplicationStateFile());
+      viewerHost.StartViewer();
+
+      refreshTimer = new Timer(100);
+      refreshTimer.Elapsed += doRefresh;
+      refreshTimer.Start();
+    }
 
     public void Close()
     {

@@ -1,26 +1,14 @@
-using ESRI.ArcGIS.esriSystem;
 using ESRI.ArcGIS.Geometry;
 using ESRI.ArcGIS.Display;
 using ESRI.ArcGIS.ArcMapUI;
 using ESRI.ArcGIS.Carto;
-using ESRI.ArcGIS.EngineCore;
-using ESRI.ArcGIS.Editor;
-using ESRI.ArcGIS;
 using ESRI.ArcGIS.Desktop.AddIns;
 using ESRI.ArcGIS.Geodatabase;
-using ESRI.ArcGIS.ADF.BaseClasses;
-using ESRI.ArcGIS.ADF.CATIDs;
 using ESRI.ArcGIS.Framework;
 using System.Windows.Forms;
 
 using renvalio.mapping3d.sdk.viewer;
-using renvalio.mapping3d.sdk.core;
-using renvalio.mapping3d.sdk.web;
 
-using nordenia.plugin.server;
-using nordenia.plugin.web;
-using com.nordenia.tool.stream;
-using nordenia.tool;
 using com.nordenia.tool.message;
 
 namespace plugin_3dm_arcmap

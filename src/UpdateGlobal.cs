@@ -5,8 +5,6 @@ using renvalio.mapping3d.sdk.viewer;
 
 using com.nordenia.tool.message;
 
-using com.nordenia.tool.stream;
-
 using System.Threading.Tasks;
 
 namespace plugin_3dm_arcmap
