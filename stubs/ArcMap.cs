@@ -202,7 +202,7 @@ namespace ESRI.ArcGIS.Framework
     }
 
     /// <summary>Runs the action on the UI thread and waits for it.</summary>
-    public void Invoke(Action action)
+    private void Invoke(Action action)
     {
       Exception error = null;
       uiThread.Send(delegate { try { action(); } catch (Exception e) { error = e; } }, null);

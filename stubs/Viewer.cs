@@ -28,7 +28,7 @@ namespace renvalio.mapping3d.sdk.viewer
     public int size() { lock (items) return items.Count; }
     public T get(int index) { lock (items) return items[index]; }
     public void add(T item) { lock (items) items.Add(item); }
-    public void clear() { lock (items) items.Clear(); }
+    internal void clear() { lock (items) items.Clear(); }
     public T[] toArray() { lock (items) return items.ToArray(); }
   }
 

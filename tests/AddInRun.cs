@@ -88,12 +88,5 @@ namespace plugin_3dm_arcmap.tests
       o.lineWidth = 2;
       return o;
     }
-
-    internal static AList<T> List<T>(params T[] items)
-    {
-      AList<T> list = new AList<T>(typeof(T));
-      foreach (T item in items) list.add(item);
-      return list;
-    }
   }
 }

@@ -94,7 +94,7 @@ namespace plugin_3dm_arcmap.tests
       }
     }
 
-    static IFeature Feature(AddInRun run, String layer, esriGeometryType type, IGeometry shape)
+    static void Select(AddInRun run, String layer, esriGeometryType type, IGeometry shape)
     {
       FeatureClass featureClass = new FeatureClass(layer, type, AddInRun.UTM31, false);
       IFeature feature = featureClass.CreateFeature();
@@ -102,7 +102,6 @@ namespace plugin_3dm_arcmap.tests
       feature.Shape = shape;
       feature.Store();
       run.map.SelectFeature(new FeatureLayerClass { Name = layer, FeatureClass = featureClass }, feature);
-      return feature;
     }
 
     static IPoint Point(double x, double y) { return MapObjects.createPoint2D(x, y, AddInRun.UTM31); }
@@ -125,10 +124,10 @@ namespace plugin_3dm_arcmap.tests
     {
       using (AddInRun run = new AddInRun())
       {
-        Feature(run, "polygons", esriGeometryType.esriGeometryPolygon, Parts(new PolygonClass(), Points(new RingClass(), Point(500000, 5650000), Point(500100, 5650000), Point(500100, 5650100))));
-        Feature(run, "lines", esriGeometryType.esriGeometryPolyline, Parts(new PolylineClass(), Points(new PathClass(), Point(500000, 5650000), Point(500100, 5650100))));
-        Feature(run, "points", esriGeometryType.esriGeometryPoint, Point(500000, 5650000));
-        Feature(run, "multipoints", esriGeometryType.esriGeometryMultipoint, Points(new Multipoint(), Point(500000, 5650000), Point(500100, 5650100)));
+        Select(run, "polygons", esriGeometryType.esriGeometryPolygon, Parts(new PolygonClass(), Points(new RingClass(), Point(500000, 5650000), Point(500100, 5650000), Point(500100, 5650100))));
+        Select(run, "lines", esriGeometryType.esriGeometryPolyline, Parts(new PolylineClass(), Points(new PathClass(), Point(500000, 5650000), Point(500100, 5650100))));
+        Select(run, "points", esriGeometryType.esriGeometryPoint, Point(500000, 5650000));
+        Select(run, "multipoints", esriGeometryType.esriGeometryMultipoint, Points(new Multipoint(), Point(500000, 5650000), Point(500100, 5650100)));
 
         run.arcMap.ClickButton("plugin_3dm_arcmap_ButtonAddOverlays");
         Assert.Equal(new[] { "polygons#1", "lines#1", "points#1", "multipoints#1#0", "multipoints#1#1" },
