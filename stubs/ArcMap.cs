@@ -195,11 +195,13 @@ namespace ESRI.ArcGIS.Framework
       get { return currentTool; }
       set
       {
-        if (currentTool != null && ((CommandItem)currentTool).command is Tool) ((Tool)((CommandItem)currentTool).command).Deactivate();
+        if (ToolOf(currentTool) != null) ToolOf(currentTool).Deactivate();
         currentTool = value;
-        if (value != null && ((CommandItem)value).command is Tool) ((Tool)((CommandItem)value).command).Activate();
+        if (ToolOf(value) != null) ToolOf(value).Activate();
       }
     }
+
+    private static Tool ToolOf(ICommandItem item) { return item == null ? null : ((CommandItem)item).command as Tool; }
 
     /// <summary>Runs the action on the UI thread and waits for it.</summary>
     private void Invoke(Action action)
@@ -238,7 +240,7 @@ namespace ESRI.ArcGIS.Framework
     {
       Invoke(() =>
       {
-        Tool tool = currentTool == null ? null : ((CommandItem)currentTool).command as Tool;
+        Tool tool = ToolOf(currentTool);
         if (tool != null) tool.MouseDown(new MouseEventArgs(MouseButtons.Left, 1, x, y, 0));
       });
     }
