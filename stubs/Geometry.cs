@@ -91,7 +91,7 @@ namespace ESRI.ArcGIS.Geometry
     public void Project(ISpatialReference newReferenceSystem)
     {
       SpatialReference from = SpatialReference as SpatialReference, to = newReferenceSystem as SpatialReference;
-      if (from == null || to == null) return;
+      if (from == null || to == null || from.FactoryCode == to.FactoryCode) return;
       Transform(new CoordinateTransformationFactory().CreateFromCoordinateSystems(from.system, to.system).MathTransform, to);
     }
 
