@@ -162,6 +162,7 @@ namespace plugin_3dm_arcmap
         {
             double cx = 0, cy = 0, cz = 0;
             int num = 0;
+            bool is3D = false;
             foreach (renvalio.mapping3d.sdk.viewer.CoordinatePart part in path.parts.toArray())
             {
                 foreach (renvalio.mapping3d.sdk.viewer.Coordinate p in part.points.toArray())
@@ -171,14 +172,14 @@ namespace plugin_3dm_arcmap
                     // 2D points add nothing to cz but still count in num, so mixed input lowers
                     // the average z.
                     if (p.is3D) cz += p.z;
+                    is3D |= p.is3D;
                     num++;
                 }
             }
             if (num == 0)
                 return null;
-            // The result is marked 3D only when the z sum is nonzero. For example, z values 5 and
-            // -5 average to 0 and give a 2D coordinate.
-            return new renvalio.mapping3d.sdk.viewer.Coordinate(path.crs, cx / num, cy / num, cz / num, (cz != 0));
+            // The result is marked 3D when any vertex is 3D, even when the z values average to 0.
+            return new renvalio.mapping3d.sdk.viewer.Coordinate(path.crs, cx / num, cy / num, cz / num, is3D);
         }
 
         public static renvalio.mapping3d.sdk.viewer.Coordinate GetMapObjectCentroid(renvalio.mapping3d.sdk.viewer.MapObject mapObject)

@@ -188,7 +188,8 @@ namespace plugin_3dm_arcmap
 
       if (!File.Exists(filename)) return null;
 
-      String text = File.ReadAllText(filename);
+      // Read back one byte per char, as writeApplicationStateFile writes it.
+      String text = File.ReadAllText(filename, System.Text.Encoding.GetEncoding(28591));
 
       if (text != null) Message.WriteLine("Read app state (size " + text.Length + ") from '" + filename + "'");
 

@@ -83,7 +83,7 @@ namespace plugin_3dm_arcmap
         //get the map extent
         double mapScale = viewerHost.getMapScale();
         // Until the first draw has set the scale and extent there is nothing to ask for. The flag
-        // is cleared and the canvas time is kept, so the next tick tries again.
+        // is cleared; the draw that sets them marks the canvas changed, so a fetch follows then.
         if (mapScale <= 0)
         {
           isUpdating = false;
