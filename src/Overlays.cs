@@ -63,13 +63,13 @@ namespace plugin_3dm_arcmap
             // rings are not told apart.
             if ((shape.GeometryType == ESRI.ArcGIS.Geometry.esriGeometryType.esriGeometryPolygon) && (shape is ESRI.ArcGIS.Geometry.IGeometryCollection))
             {
-                ESRI.ArcGIS.Geometry.IGeometryCollection polyline = shape as ESRI.ArcGIS.Geometry.IGeometryCollection;
+                ESRI.ArcGIS.Geometry.IGeometryCollection polygon = shape as ESRI.ArcGIS.Geometry.IGeometryCollection;
                 com.nordenia.tool.message.Message.WriteLine("Found polygon (CRS " + crs + ")");
                 renvalio.mapping3d.sdk.viewer.CoordinatePath path = new renvalio.mapping3d.sdk.viewer.CoordinatePath();
                 path.crs = crs;
-                for (int n = 0; n < polyline.GeometryCount; n++)
+                for (int n = 0; n < polygon.GeometryCount; n++)
                 {
-                    ESRI.ArcGIS.Geometry.IPointCollection pointList = polyline.get_Geometry(n) as ESRI.ArcGIS.Geometry.IPointCollection;
+                    ESRI.ArcGIS.Geometry.IPointCollection pointList = polygon.get_Geometry(n) as ESRI.ArcGIS.Geometry.IPointCollection;
                     renvalio.mapping3d.sdk.viewer.CoordinatePart part = pointListToPart(crs, pointList, hasZ);
                     // pointListToPart never returns null, so this check never drops a part.
                     if (part != null)
@@ -85,13 +85,13 @@ namespace plugin_3dm_arcmap
             }
             else if ((shape.GeometryType == ESRI.ArcGIS.Geometry.esriGeometryType.esriGeometryPolyline) && (shape is ESRI.ArcGIS.Geometry.IGeometryCollection))
             {
-                ESRI.ArcGIS.Geometry.IGeometryCollection polygon = shape as ESRI.ArcGIS.Geometry.IGeometryCollection;
+                ESRI.ArcGIS.Geometry.IGeometryCollection polyline = shape as ESRI.ArcGIS.Geometry.IGeometryCollection;
                 com.nordenia.tool.message.Message.WriteLine("Found polyline (CRS " + crs + ")");
                 renvalio.mapping3d.sdk.viewer.CoordinatePath path = new renvalio.mapping3d.sdk.viewer.CoordinatePath();
                 path.crs = crs;
-                for (int n = 0; n < polygon.GeometryCount; n++)
+                for (int n = 0; n < polyline.GeometryCount; n++)
                 {
-                    ESRI.ArcGIS.Geometry.IPointCollection pointList = polygon.get_Geometry(n) as ESRI.ArcGIS.Geometry.IPointCollection;
+                    ESRI.ArcGIS.Geometry.IPointCollection pointList = polyline.get_Geometry(n) as ESRI.ArcGIS.Geometry.IPointCollection;
                     renvalio.mapping3d.sdk.viewer.CoordinatePart part = pointListToPart(crs, pointList, hasZ);
                     if (part != null) path.parts.add(part);
                 }
