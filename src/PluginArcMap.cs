@@ -417,13 +417,13 @@ namespace plugin_3dm_arcmap
     /// </summary>
     private static void doRefresh(Object source, ElapsedEventArgs e)
     {
-      PluginArcMap viewerHost = INSTANCE;
-      if (viewerHost != null && viewerHost.viewerHost.isViewerReady())
+      PluginArcMap plugin = INSTANCE;
+      if (plugin != null && plugin.viewerHost.isViewerReady())
       {
-        viewerHost.footprintUpdater.checkForUpdates();
-        viewerHost.fieldOfViewUpdater.checkForUpdates();
-        viewerHost.measurementUpdater.checkForUpdates();
-        viewerHost.globalUpdater.checkForUpdates();
+        plugin.footprintUpdater.checkForUpdates();
+        plugin.fieldOfViewUpdater.checkForUpdates();
+        plugin.measurementUpdater.checkForUpdates();
+        plugin.globalUpdater.checkForUpdates();
       }
     }
 

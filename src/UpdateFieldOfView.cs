@@ -16,7 +16,7 @@ namespace plugin_3dm_arcmap
   class UpdateFieldOfView
   {
     private MapObjectLayer layer;
-    private PluginArcMap viewerHost;
+    private PluginArcMap plugin;
 
     private long viewsUpdateTime;
     private long lastRequestTime;
@@ -25,10 +25,10 @@ namespace plugin_3dm_arcmap
 
     private AList<MapObject> mapObjects;
 
-    internal UpdateFieldOfView(MapObjectLayer layer, PluginArcMap viewerHost)
+    internal UpdateFieldOfView(MapObjectLayer layer, PluginArcMap plugin)
     {
       this.layer = layer;
-      this.viewerHost = viewerHost;
+      this.plugin = plugin;
       this.viewsUpdateTime = 0;
       this.lastRequestTime = 0;
       this.isUpdating = false;
@@ -75,7 +75,7 @@ namespace plugin_3dm_arcmap
         Message.WriteLine("Requesting field-of-views");
 
         //read the map objects from the front end
-        mapObjects = viewerHost.getViewer().getFieldOfViews2D();
+        mapObjects = plugin.getViewer().getFieldOfViews2D();
         
         Message.WriteLine("Got " + mapObjects.size() + " mapobjects");
 
@@ -86,7 +86,7 @@ namespace plugin_3dm_arcmap
         layer.update(mapObjects);
 
         //ask for a redraw
-        viewerHost.RequestMapUpdate("updated field-of-views");
+        plugin.RequestMapUpdate("updated field-of-views");
       }
       catch (Exception e)
       {

@@ -16,7 +16,7 @@ namespace plugin_3dm_arcmap
   class UpdateFootprint
   {
     private MapObjectLayer layer;
-    private PluginArcMap viewerHost;
+    private PluginArcMap plugin;
 
     private long mapCanvasUpdateTime;
     private long lastRequestTime;
@@ -25,10 +25,10 @@ namespace plugin_3dm_arcmap
 
     private AList<MapObject> mapObjects;
 
-    internal UpdateFootprint(MapObjectLayer layer, PluginArcMap viewerHost)
+    internal UpdateFootprint(MapObjectLayer layer, PluginArcMap plugin)
     {
       this.layer = layer;
-      this.viewerHost = viewerHost;
+      this.plugin = plugin;
       this.mapCanvasUpdateTime = 0;
       this.lastRequestTime = 0;
       this.isUpdating = false;
@@ -81,7 +81,7 @@ namespace plugin_3dm_arcmap
         Message.WriteLine("Requesting streaming footprints");
 
         //get the map extent
-        double mapScale = viewerHost.getMapScale();
+        double mapScale = plugin.getMapScale();
         // Until the first draw has set the scale and extent there is nothing to ask for. The flag
         // is cleared; the draw that sets them marks the canvas changed, so a fetch follows then.
         if (mapScale <= 0)
@@ -90,7 +90,7 @@ namespace plugin_3dm_arcmap
           return;
         }
 
-        Bounds extent = viewerHost.getMapExtent();
+        Bounds extent = plugin.getMapExtent();
         if (extent == null)
         {
           isUpdating = false;
@@ -100,7 +100,7 @@ namespace plugin_3dm_arcmap
         Message.WriteLine("Map extent " + extent + " scale " + mapScale);
 
         //read the map objects from the front end
-        Promise<AList<MapObject>> promise = viewerHost.getViewer().getFootprints2D(extent, mapScale);
+        Promise<AList<MapObject>> promise = plugin.getViewer().getFootprints2D(extent, mapScale);
         Message.WriteLine("Awaiting footprints with promise id " + promise.getId());
         // Blocks this worker thread, not the UI, until the viewer answers.
         mapObjects = promise.waitFor();
@@ -114,7 +114,7 @@ namespace plugin_3dm_arcmap
         layer.update(mapObjects);
 
         //ask for a redraw
-        viewerHost.RequestMapUpdate("updated footprints");
+        plugin.RequestMapUpdate("updated footprints");
       }
       catch (Exception e)
       {

@@ -15,7 +15,7 @@ namespace plugin_3dm_arcmap
   class UpdateGlobal
   {
     private MapObjectLayer layer;
-    private PluginArcMap viewerHost;
+    private PluginArcMap plugin;
 
     private long updateTime;
     private long lastRequestTime;
@@ -24,10 +24,10 @@ namespace plugin_3dm_arcmap
 
     private AList<MapObject> mapObjects;
 
-    internal UpdateGlobal(MapObjectLayer layer, PluginArcMap viewerHost)
+    internal UpdateGlobal(MapObjectLayer layer, PluginArcMap plugin)
     {
       this.layer = layer;
-      this.viewerHost = viewerHost;
+      this.plugin = plugin;
       this.updateTime = 0;
       this.lastRequestTime = 0;
       this.isUpdating = false;
@@ -75,7 +75,7 @@ namespace plugin_3dm_arcmap
         Message.WriteLine("Requesting globals");
 
         //read the map objects from the front end
-        mapObjects = viewerHost.getViewer().getGlobals();
+        mapObjects = plugin.getViewer().getGlobals();
         
         // The result may be null. It is still passed to layer.update.
         if (mapObjects != null) Message.WriteLine("Got " + mapObjects.size() + " mapobjects");
@@ -87,7 +87,7 @@ namespace plugin_3dm_arcmap
         layer.update(mapObjects);
 
         //ask for a redraw
-        viewerHost.RequestMapUpdate("updated globals");
+        plugin.RequestMapUpdate("updated globals");
       }
       catch (Exception e)
       {

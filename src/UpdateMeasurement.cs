@@ -19,7 +19,7 @@ namespace plugin_3dm_arcmap
   class UpdateMeasurement
   {
     private MapObjectLayer layer;
-    private PluginArcMap viewerHost;
+    private PluginArcMap plugin;
 
     private long updateTime;
     private long lastRequestTime;
@@ -29,10 +29,10 @@ namespace plugin_3dm_arcmap
     private MeasureState measureState;
     private AList<MapObject> mapObjects;
 
-    internal UpdateMeasurement(MapObjectLayer layer, PluginArcMap viewerHost)
+    internal UpdateMeasurement(MapObjectLayer layer, PluginArcMap plugin)
     {
       this.layer = layer;
-      this.viewerHost = viewerHost;
+      this.plugin = plugin;
       this.updateTime = 0;
       this.lastRequestTime = 0;
       this.isUpdating = false;
@@ -79,7 +79,7 @@ namespace plugin_3dm_arcmap
         Message.WriteLine("Requesting measurement");
 
         //read the map objects from the front end
-        measureState = viewerHost.getViewer().getMeasureState();
+        measureState = plugin.getViewer().getMeasureState();
         // When the state is null, the mapObjects from the previous fetch are kept and drawn again.
         if (measureState != null) mapObjects = measureState.mapObjects;
         if (mapObjects != null) Message.WriteLine("Got " + mapObjects.size() + " mapobjects");
@@ -91,7 +91,7 @@ namespace plugin_3dm_arcmap
         layer.update(mapObjects);
 
         //ask for a redraw
-        viewerHost.RequestMapUpdate("updated measurement");
+        plugin.RequestMapUpdate("updated measurement");
       }
       catch (Exception e)
       {
@@ -175,7 +175,7 @@ namespace plugin_3dm_arcmap
         }
       }
 
-      IFeatureLayer featureLayer = viewerHost.getSelectedFeatureLayer();
+      IFeatureLayer featureLayer = plugin.getSelectedFeatureLayer();
 
       if (featureLayer == null)
       {
@@ -260,7 +260,7 @@ namespace plugin_3dm_arcmap
 
       // The config file is read again on every save, so edits take effect without a restart. Keys
       // look like "default.attribute.value.NAME"; the prefix is 24 characters long.
-      AMap<String> config = viewerHost.readConfigurationFile();
+      AMap<String> config = plugin.readConfigurationFile();
       foreach (String key in config.listKeys().toArray())
       {
         if (key.StartsWith("default.attribute.value."))
@@ -289,7 +289,7 @@ namespace plugin_3dm_arcmap
       newFeature.Store();
       Message.WriteLine("Added the new feature to the layer");
 
-      viewerHost.RequestMapUpdate("added the measurement as a new feature");
+      plugin.RequestMapUpdate("added the measurement as a new feature");
     }
   }
 }
