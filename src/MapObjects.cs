@@ -81,9 +81,7 @@ namespace plugin_3dm_arcmap
         {
             if (mapObject.spatialPoint == null)
                 return null;
-            renvalio.mapping3d.sdk.viewer.Coordinate spatialPoint = mapObject.spatialPoint;
-            ESRI.ArcGIS.Geometry.IPoint geometry = createPointZ(spatialPoint, hasZ, VIEWER_CRS);
-            return geometry;
+            return createPointZ(mapObject.spatialPoint, hasZ, VIEWER_CRS);
         }
 
         /// <summary>
