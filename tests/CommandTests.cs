@@ -9,8 +9,8 @@ using Xunit;
 
 namespace plugin_3dm_arcmap.tests
 {
-  /// <summary>Jobs 7 and 8: saving the measurement as a feature, and sending the selection as overlays.</summary>
-  public class CommandJobTests
+  /// <summary>Saving the measurement as a feature, and sending the selection as overlays.</summary>
+  public class CommandTests
   {
     // CONFIG_FILENAME as it stands; under Mono a file of that name in the working directory.
     const String ConfigFile = "C:\\plugins\\plugin_arcmap.ini";

@@ -6,8 +6,8 @@ using Xunit;
 
 namespace plugin_3dm_arcmap.tests
 {
-  /// <summary>Jobs 9 to 12: the pick tool and the viewer's requests.</summary>
-  public class RequestJobTests
+  /// <summary>The pick tool and the viewer's requests.</summary>
+  public class RequestTests
   {
     [Fact]
     public void AClickWithTheToolMovesTheViewerFocus()

@@ -8,8 +8,8 @@ using Xunit;
 
 namespace plugin_3dm_arcmap.tests
 {
-  /// <summary>Jobs 1 to 6 and 13: the start, the viewer's layers on the map and the buttons that steer them.</summary>
-  public class MapJobTests
+  /// <summary>The start, the viewer's layers on the map and the buttons that steer them.</summary>
+  public class MapTests
   {
     [Fact]
     public void StartsFromTheManifestAndStopsItsTimerOnShutdown()
